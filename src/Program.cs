@@ -157,6 +157,7 @@ namespace cm_get_codes
 					string line;
 					while ((line = textread.ReadLine()) != null)
 						g.WriteLog(line);
+					textread.Close();
 				}
 
 				else if (channelmanager.ToLower() == "useross")
