@@ -46,7 +46,7 @@ namespace cm_get_codes
 				iniThread.Start();
 				// Polls once a second for at most 1200 seconds and stops as soon as the worker
 				// thread ends. Only a thread still alive after the last poll is aborted.
-				for (int kj = 0; kj < 1200; kj++) // wait 20 mins
+				for (int second = 0; second < 1200; second++) // wait 20 mins
 				{
 					Thread.Sleep(1000); // 1 second
 					if (!iniThread.IsAlive) break;
@@ -61,7 +61,7 @@ namespace cm_get_codes
 			{
                 var iniThread = new Thread(()=> process(args));
                 iniThread.Start();
-				for (int kj = 0; kj < 1200; kj++) // wait 20 mins
+				for (int second = 0; second < 1200; second++) // wait 20 mins
 				{
 					Thread.Sleep(1000); // 1 second
 					if (!iniThread.IsAlive) return;
