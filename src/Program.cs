@@ -137,8 +137,8 @@ namespace cm_get_codes
 					// Each RoomType becomes one line: its code, a comma, then the quoted
 					// description. For example, code DBL with text Double Room gives: DBL,"Double
 					// Room".
-					MemoryStream cs = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(cm_get_codes.Program.xslBlock));
-					System.Xml.XmlReader reader = new System.Xml.XmlTextReader(cs);
+					MemoryStream xslStream = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(xslBlock));
+					XmlReader reader = new XmlTextReader(xslStream);
 					trans.Load(reader);
 
 					FileInfo fi = new FileInfo(webService.folder + "\\cm-codes.csv");
