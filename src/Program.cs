@@ -104,9 +104,8 @@ namespace cm_get_codes
 
 				string channelmanager = g.getConfigValue("cm");
 				webService.Source = channelmanager.ToUpper();
-				System.Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 				g.WriteLog(" ");
-				g.WriteLog("v"+ver.ToString()+" cm-codes ");
+				g.WriteLog("v"+System.Reflection.Assembly.GetExecutingAssembly().GetName().Version+" cm-codes ");
 				g.WriteLog("v" + g.getVersion() + " WebServices.dll");
 				g.WriteLog(Environment.CommandLine);
 				g.WriteLog("channel manager = " + channelmanager.ToLower());
@@ -114,7 +113,7 @@ namespace cm_get_codes
 				// health check works even when cm.ini is missing.
 				if (provoke)
 				{
-					global::provoke.provoke.ping("cm-codes", new Action<string>(g.WriteLog));
+					global::provoke.provoke.ping("cm-codes", g.WriteLog);
 					return;
 				}
 				if (!webService.iniExists)
